@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using HarmonyLib;
 using SpellBrigadeMonsters.Core;
-using SpellBrigadeMonsters.Core.Monsters;
+using static SpellBrigadeMonsters.Core.Monsters;
 using Unity.Netcode;
 using UnityEngine;
 
@@ -774,6 +774,42 @@ internal static class FrogMotion {
         foreach (var f in Frogs.Values)
             if (f.Root != null && !f.Root.WasCollected && f.Root.Pointer == root.Pointer) return f;
         return null;
+    }
+
+    /// <summary>The frog's clip and leap as it last read them; false for a root it does not track.</summary>
+    /// <remarks>leapU is negative when no leap plays; model is the drawn model's position and hitbox the root's.</remarks>
+    public static bool Info(Transform root, out float fps, out float baseFps, out float hopPhase, out float leapU, out float leapFrame,
+            out Vector3 model, out Vector3 hitbox, out Vector3 from, out Vector3 to) {
+        var f = ByRoot(root);
+        if (f == null || f.Visual == null || f.Visual.WasCollected) {
+            fps = baseFps = hopPhase = leapFrame = 0f;
+            leapU = -1f;
+            model = hitbox = from = to = Vector3.zero;
+            return false;
+        }
+        fps = f.Fps;
+        baseFps = f.BaseFps;
+        hopPhase = f.Phase;
+        leapU = f.Playing ? f.LeapU : -1f;
+        leapFrame = ShownLeapFrame(f);
+        model = f.Visual.position;
+        hitbox = f.Root.position;
+        from = f.From;
+        to = f.To;
+        return true;
+    }
+
+    /// <summary>Live warnings of the frog whose leap copy this is; 0 for none.</summary>
+    public static int WarningsOf(Transform leapVisual) {
+        if (leapVisual == null || leapVisual.WasCollected) return 0;
+        foreach (var f in Frogs.Values) {
+            if (f.LeapVisual == null || f.LeapVisual.WasCollected || f.LeapVisual.Pointer != leapVisual.Pointer) continue;
+            int n = 0;
+            foreach (var g in f.Warnings)
+                if (g != null && !g.WasCollected) n++;
+            return n;
+        }
+        return 0;
     }
 
     /// <summary>Runs the leap copy in place of the model with the given framerate and offset.</summary>

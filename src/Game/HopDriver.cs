@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
 using SpellBrigadeMonsters.Core;
-using SpellBrigadeMonsters.Core.Monsters;
+using static SpellBrigadeMonsters.Core.Monsters;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;

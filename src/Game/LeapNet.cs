@@ -100,7 +100,7 @@ internal static class LeapNet
             if (SporecapBurst.TryHandle(payload))
                 return; // a spore-pod explosion, applied
             if (LeapOrder.TryDecode(payload, out var order))
-                FrogMotion.Order(order, remote: false);
+                FrogMotion.Order(order, local: false);
             else
                 ModLog.WarnOnce("leap-bad", "Ignored a leap message this version doesn't understand: '" + payload + "'.");
         }
