@@ -440,6 +440,94 @@ namespace SpellBrigadeMonsters.Game
             }
         }
 
+        /// <summary>
+        /// Records each of our spines as the game sets it up (known by its drawn child); a cluster
+        /// spike starts a flight and puffs its urchin, and one that Revive sets up carries its flight on.
+        /// </summary>
+        [HarmonyPostfix]
+        [HarmonyPatch(typeof(EnemyProjectile), nameof(EnemyProjectile.Setup))]
+        private static void AfterSetup(EnemyProjectile __instance, EnemyProjectileConfig config, Vector3 direction, HealthContainer healthContainer, int ownerId)
+        {
+            try
+            {
+                var spine = __instance.transform.Find(SpineVisualName);
+                if (spine == null && __instance.transform.Find(ShardVisualName) == null) return;
+                var ptr = __instance.Pointer;
+                Ours[ptr] = (Time.time, config != null ? config.lifeTime : 0f);
+                Fired++;
+                // How far the spine's nose is from the direction it was given, in degrees.
+                if (direction.sqrMagnitude > 1e-6f) LastAimError = Vector3.Angle(__instance.transform.forward, direction);
+                if (spine == null) return;   // a shard: it only flies
+                var at = __instance.transform.position;
+                if (_reviving != null)
+                {
+                    // The revived spike keeps its flight, so it still splits on the first one's clock.
+                    var r = _reviving;
+                    r.P = __instance; r.Go = __instance.gameObject; r.Vis = spine; r.Ptr = ptr;
+                    r.Owner = healthContainer; r.LastPos = at; r.Destroy0 = IntPtr.Zero;
+                    if (!Flights.Contains(r)) Flights.Add(r);
+                    return;
+                }
+                Flights.Add(new Flight
+                {
+                    P = __instance, Vis = spine, Go = __instance.gameObject, Dir = direction.normalized, Born = Time.time,
+                    Start = at, Destroy0 = DestroyPtr(__instance), Owner = healthContainer, Config = config,
+                    Diff = __instance.enemyDifficultyParameters, OwnerId = ownerId, LastPos = at, Ptr = ptr,
+                });
+                Recoil(at);
+            }
+            catch (Exception e) { ModLog.ErrorThrottled("spike-setup", e, Time.realtimeSinceStartup, 10f); }
+        }
+
+        /// <summary>
+        /// Each frame: a cluster spike splits once it has flown its time (sooner near a player), one
+        /// that hit something or is being destroyed by the game ends unsplit, and one the game removed
+        /// with its dead urchin is carried on.
+        /// </summary>
+        public static void Tick()
+        {
+            float now = Time.time;
+            float splitAfter = ModConfig.UrchinSplitAfter.Value;
+            for (int i = Flights.Count - 1; i >= 0; i--)
+            {
+                var f = Flights[i];
+                if (f.P != null && !f.P.WasCollected)
+                {
+                    f.LastPos = f.P.transform.position;
+                    // A hit, or a destroy the game started and Keep let through, ends the flight
+                    // where it is.
+                    if (Hit.Contains(f.Ptr) || DestroyPtr(f.P) != IntPtr.Zero)
+                    {
+                        f.Destroy0 = DestroyPtr(f.P);
+                        Flights.RemoveAt(i);
+                        if (Hit.Contains(f.Ptr)) Dropped++;
+                        continue;
+                    }
+                    float age = now - f.Born;
+                    // Near a player it bursts early, after a tenth of a second of flight.
+                    bool near = age < splitAfter && age >= 0.1f && NearPlayer(f.LastPos, 1.5f);
+                    if (age < splitAfter && !near) continue;
+                    if (near) EarlySplits++;
+                    Flights.RemoveAt(i);
+                    Split(f);
+                    continue;
+                }
+                // The game removed the spike: after a hit it is done; with its urchin dead it
+                // carries on.
+                Flights.RemoveAt(i);
+                if (Hit.Contains(f.Ptr) || !OwnerDead(f.Owner) || !Revive(f)) Dropped++;
+            }
+            for (int i = Live.Count - 1; i >= 0; i--)
+            {
+                var (go, due) = Live[i];
+                if (go == null || go.WasCollected) { Live.RemoveAt(i); continue; }
+                if (now < due) continue;
+                UnityEngine.Object.Destroy(go);
+                Live.RemoveAt(i);
+            }
+            if (Time.frameCount % 300 == 0) Prune();
+        }
+
         [HarmonyPrefix]
         [HarmonyPatch(typeof(EnemyProjectile), "HandleHit")]
         private static void MarkHit(EnemyProjectile __instance, SpellTarget target)
