@@ -43,6 +43,9 @@ namespace StandIn
 
         public static void LevelLoaded() => LevelLoadedAt = Time.time;
 
+        /// <summary>Set when something in the run (a test kit) asks the host to end it.</summary>
+        public static bool EndRequested { get; set; }
+
         internal static T[] Find<T>(bool sceneOnly) where T : Object
         {
             var found = new List<T>();

@@ -55,7 +55,10 @@ namespace UnityEngine
         public static T[] FindObjectsOfType<T>() where T : Object => Engine.Find<T>(sceneOnly: true);
     }
 
-    public class ScriptableObject : Object { }
+    public class ScriptableObject : Object
+    {
+        public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
+    }
 
     public static class Resources
     {
