@@ -273,7 +273,7 @@ public class EnemyNavigationController : NetworkBehaviour
         if (target != null && !IsMovementLocked() && agent != null)
         {
             Vector3 to = target.transform.position - _navigator.transform.position; to.y = 0f;
-            float stop = 0.5f + (GetComponent<SphereCollider>()?.radius ?? 0.3f);
+            float stop = Mathf.Max(agent.stoppingDistance, 0.5f + (GetComponent<SphereCollider>()?.radius ?? 0.3f));
             float step = Mathf.Min(agent.speed * GetSpeedMultiplier() * Time.deltaTime, Mathf.Max(0f, to.magnitude - stop));
             if (step > 0f) _navigator.transform.position += to.normalized * step;
         }

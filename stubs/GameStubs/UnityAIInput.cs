@@ -35,7 +35,7 @@ namespace UnityEngine.AI
 
     public sealed class NavMeshAgent : Behaviour
     {
-        public float speed = 3.5f, acceleration = 8f, radius = 0.5f;
+        public float speed = 3.5f, acceleration = 8f, radius = 0.5f, stoppingDistance;
         public bool isStopped, updatePosition = true;
         public bool isOnNavMesh => gameObject.activeInHierarchy && Math.Abs(transform.position.y) < 0.5f;
         public Vector3 nextPosition { get => transform.position; set => transform.position = value; }

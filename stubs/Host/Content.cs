@@ -76,6 +76,7 @@ internal static class Content
         root.AddComponent<EnemyNavigationController>().navigatorPrefab = navigator;
         root.AddComponent<EnemySpawnPickupsOnDeath>().numberOfExperience = xp;
         root.AddComponent<SphereCollider>().radius = radius;
+        root.AddComponent<DarkEffectHandler>();
         var visuals = Asset("VisualsRoot", root.transform);
         e.visualsRoot = visuals.transform;
         var model = Drawn("Model", visuals.transform, Mat(_vat, type + "_Mat", color), EnemyLayer);
@@ -107,7 +108,8 @@ internal static class Content
     private static GameObject Spitter()
     {
         var root = Enemy(EnemyType.Spitter, 30f, 8f, 2.0f, 2f, 0.35f, new Color(0.4f, 0.8f, 0.3f));
-        var dark = root.AddComponent<DarkEffectHandler>();
+        // A shooter keeps its distance.
+        root.GetComponent<EnemyNavigationController>().navigatorPrefab.GetComponent<NavMeshAgent>().stoppingDistance = 6f;
         var shot = Asset("Spitter_Projectile");
         shot.layer = 10;
         shot.AddComponent<EnemyProjectile>();
@@ -115,10 +117,10 @@ internal static class Content
         Drawn("Blob", shot.transform, Mat(_lit, "Spit", new Color(0.5f, 0.9f, 0.3f)), 10).transform.localScale = Vector3.one * 0.4f;
         var config = ScriptableObject.CreateInstance<EnemyProjectileConfig>();
         config.name = "Spitter_ProjectileConfig";
-        var shooter = Asset("Shooter", root.transform).AddComponent<EnemyProjectileSpawner>();
+        var shooter = root.AddComponent<EnemyProjectileSpawner>();
         shooter.projectilePrefab = shot;
         shooter.projectileConfig = config;
-        shooter.darkEffectHandler = dark;
+        shooter.darkEffectHandler = root.GetComponent<DarkEffectHandler>();
         return root;
     }
 
