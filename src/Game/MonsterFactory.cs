@@ -294,9 +294,6 @@ internal static class MonsterFactory
         {
             try
             {
-                // Without this, a rebuild on a new manager would treat our own previous hash as
-                // taken and move it.
-                taken.Remove(b.Prefab.GlobalObjectIdHash);          // our own current hash may be reused
                 uint hash = Ids.PickFreeHash(b.Def.HashSeed, taken);
                 if (hash != b.Def.PrefabHash) ModLog.Warn($"{b.Def.Name}: prefab hash {b.Def.PrefabHash} is taken; using {hash}.");
                 b.Prefab.GlobalObjectIdHash = hash;
@@ -325,7 +322,9 @@ internal static class MonsterFactory
             foreach (NetworkPrefab np in list.List)
             {
                 NetworkObject? n = np?.Prefab != null ? np.Prefab.GetComponent<NetworkObject>() : null;
-                if (n != null) taken.Add(n.GlobalObjectIdHash);
+                // Our own prefabs are left out, so a rebuild on a new manager may reuse our previous
+                // hash, while a game prefab holding the same hash keeps it taken.
+                if (n != null && !IsOurs(n, out _)) taken.Add(n.GlobalObjectIdHash);
             }
         }
         return taken;
