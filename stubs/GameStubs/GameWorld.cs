@@ -413,6 +413,7 @@ public class Explosion : MonoBehaviour
     {
         if (NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer)
         {
+            Debug.Log($"Explosion: {info.DamageOnPlayers:0} damage on players within {radius:0.0} m.");
             foreach (var p in GameplayPlayer.Alive(transform.position))
                 if (Vector3.Distance(p.transform.position, transform.position) <= radius)
                     p.Health.TakeDamage(new ExplosionDamageInfo { Damage = info.DamageOnPlayers, DamageOnPlayers = info.DamageOnPlayers, ExplosionSource = info.ExplosionSource });
