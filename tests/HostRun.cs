@@ -63,6 +63,8 @@ internal sealed class HostRun
         return Output += err.Result;
     }
 
+    public System.Threading.Tasks.Task<string> RunAsync(string args) => System.Threading.Tasks.Task.Run(() => Run(args));
+
     /// <summary>Runs until a line contains the text, then kills the process.</summary>
     public void RunAndKillAfter(string args, string text)
     {

@@ -235,6 +235,34 @@ public class JobTests
     }
 
     [Fact]
+    public void CoOp_AClientShowsTheHostsLeapsAndWindUps_AndOneWithoutTheModIsRefused()
+    {
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        var host = new HostRun().Settings("Leapling.LeapCooldown = 1", "Leapling.PackSize = 1");
+        var hosting = host.RunAsync($"--host {port} --seconds 6 --waves 0 --quiet --health 10000 --spawn 0.5:Leapling@9 --spawn 0.5:Sporecap@3");
+        string client = new HostRun().Settings("Debug.Hotkey = true").Run($"--join {port} --seconds 100 --keys 2:ctrl+shift+m");
+        hosting.Wait();
+        Assert.Contains("Netcode: client 1 joined.", host.Output);
+        Assert.Contains("Leap messages: listening (client).", client);
+        Assert.Contains("Leap seen 1: charge-up starts", client);
+        Assert.Contains("Sporecap winds up to burst", client);
+        Assert.Contains("Sporecap: first spore burst marked", client);
+        Assert.Contains("Debug spawn: only the host can spawn, during a run.", client);
+
+        var lone = new HostRun();
+        hosting = lone.RunAsync($"--host {port} --seconds 1 --waves 0");
+        var without = new HostRun();
+        File.Delete(without.PluginFile("SpellBrigadeMonsters.dll"));
+        string refused = without.Run($"--join {port}");
+        hosting.Wait();
+        Assert.Contains("Netcode: the host refused the join: the network prefab lists differ (4 prefab(s) the host has and the client lacks, 0 the other way).", refused);
+        Assert.Contains("Netcode: refused a client: the network prefab lists differ", lone.Output);
+    }
+
+    [Fact]
     public void KitSelfTest_RunsItsTenStepsAndEveryCheckPasses()
     {
         string o = new HostRun(kit: true).Run("--kit --seconds 600 --health 1000000");

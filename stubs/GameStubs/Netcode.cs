@@ -128,6 +128,13 @@ namespace Unity.Netcode
             nm.Link?.Spawned(this);
         }
 
+        /// <summary>Host only: spawns the object owned by that client.</summary>
+        public void SpawnWithOwnership(ulong clientId, bool destroyWithScene = false)
+        {
+            OwnerClientId = clientId;
+            Spawn(destroyWithScene);
+        }
+
         internal void SpawnAs(ulong id, NetworkManager nm)
         {
             NetworkObjectId = id;

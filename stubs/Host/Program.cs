@@ -114,9 +114,18 @@ internal static class Program
 
             var nm = new GameObject("NetworkManager").AddComponent<NetworkManager>();
             nm.NetworkConfig.Prefabs.NetworkPrefabsLists.Add(Content.PrefabList(_o.Without, _o.Hashes));
+            LoopbackLink link = _o.Host >= 0 || _o.Join >= 0 ? new LoopbackLink(Math.Max(_o.Host, _o.Join)) : null;
+            nm.Link = link;
             bool started = _o.Join >= 0 ? nm.StartClient() : nm.StartHost();
             if (!started) { Console.WriteLine("Host: the network session did not start."); return 1; }
             Console.WriteLine($"Host: network session started as {(nm.IsServer ? "host" : "client")}.");
+            if (_o.Host >= 0)
+            {
+                // The lobby: the run starts once a player has joined or been refused (or after 30 s).
+                Console.WriteLine($"Host: waiting for a player to join on 127.0.0.1:{_o.Host}.");
+                var until = DateTime.UtcNow.AddSeconds(30);
+                while (link.Answered == 0 && DateTime.UtcNow < until) { link.Poll(); System.Threading.Thread.Sleep(10); }
+            }
 
             Engine.LevelLoaded();
             new GameObject("GameplayPlayerManager").AddComponent<GameplayPlayerManager>();
@@ -134,17 +143,41 @@ internal static class Program
                 player.GetComponent<PlayerHealthContainer>().maxHealth = _o.Health;
                 player.GetComponent<NetworkObject>().Spawn();
                 _player = player.GetComponent<GameplayPlayer>();
+                foreach (var id in link?.Joined ?? new List<ulong>())
+                {
+                    var theirs = Object.Instantiate(prefab, new Vector3(2f, 0f, 2f), Quaternion.identity);
+                    theirs.name = "Player";
+                    theirs.GetComponent<PlayerHealthContainer>().maxHealth = _o.Health;
+                    theirs.GetComponent<NetworkObject>().SpawnWithOwnership(id);
+                }
+            }
+            else
+            {
+                // A client plays the host's frames as they come, until the host ends the run.
+                while (link.NextFrame() && Time.timeSinceLevelLoad < _o.Seconds) Step();
+                Engine.Quit();
+                nm.Shutdown();
+                Console.WriteLine($"Host: the client's run ended after {Time.timeSinceLevelLoad:0.0} s.");
+                return 0;
             }
 
             while (Time.timeSinceLevelLoad < _o.Seconds && !Engine.EndRequested)
             {
-                while (_events.Count > 0 && _events[0].at <= Time.timeSinceLevelLoad) { Do(_events[0].what, _events[0].arg); _events.RemoveAt(0); }
-                Engine.Frame(FrameSeconds);
+                link?.Poll();
+                Step();
+                link?.EndFrame();
             }
             Object.FindObjectsOfType<EnemySpawner>().FirstOrDefault()?.EndWave();
             Engine.Quit();
+            nm.Shutdown();
             Console.WriteLine($"Host: run ended after {Time.timeSinceLevelLoad:0.0} s; player health {(_player != null ? _player.Health.CurrentHealth : 0f):0}.");
             return 0;
+        }
+
+        private void Step()
+        {
+            while (_events.Count > 0 && _events[0].at <= Time.timeSinceLevelLoad) { Do(_events[0].what, _events[0].arg); _events.RemoveAt(0); }
+            Engine.Frame(FrameSeconds);
         }
 
         private IEnumerable<Enemy> Named(string name)
