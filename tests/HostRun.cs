@@ -69,7 +69,7 @@ internal sealed class HostRun
     public void RunAndKillAfter(string args, string text)
     {
         using var p = Start(args);
-        string line;
+        string? line;
         while ((line = p.StandardOutput.ReadLine()) != null && !line.Contains(text)) Output += line + "\n";
         p.Kill(true);
         p.WaitForExit();

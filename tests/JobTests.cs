@@ -235,7 +235,7 @@ public class JobTests
     }
 
     [Fact]
-    public void CoOp_AClientShowsTheHostsLeapsAndWindUps_AndOneWithoutTheModIsRefused()
+    public async System.Threading.Tasks.Task CoOp_AClientShowsTheHostsLeapsAndWindUps_AndOneWithoutTheModIsRefused()
     {
         var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
         l.Start();
@@ -244,7 +244,7 @@ public class JobTests
         var host = new HostRun().Settings("Leapling.LeapCooldown = 1", "Leapling.PackSize = 1");
         var hosting = host.RunAsync($"--host {port} --seconds 6 --waves 0 --quiet --health 10000 --spawn 0.5:Leapling@9 --spawn 0.5:Sporecap@3");
         string client = new HostRun().Settings("Debug.Hotkey = true").Run($"--join {port} --seconds 100 --keys 2:ctrl+shift+m");
-        hosting.Wait();
+        await hosting;
         Assert.Contains("Netcode: client 1 joined.", host.Output);
         Assert.Contains("Leap messages: listening (client).", client);
         Assert.Contains("Leap seen 1: charge-up starts", client);
@@ -257,7 +257,7 @@ public class JobTests
         var without = new HostRun();
         File.Delete(without.PluginFile("SpellBrigadeMonsters.dll"));
         string refused = without.Run($"--join {port}");
-        hosting.Wait();
+        await hosting;
         Assert.Contains("Netcode: the host refused the join: the network prefab lists differ (4 prefab(s) the host has and the client lacks, 0 the other way).", refused);
         Assert.Contains("Netcode: refused a client: the network prefab lists differ", lone.Output);
     }
