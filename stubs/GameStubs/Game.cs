@@ -57,7 +57,10 @@ public class GameplayPlayer : NetworkBehaviour
     /// <summary>The player's spells (off while a test kit holds them).</summary>
     public static bool SpellsOn = true;
     public static float SpellDamage = 15f, SpellRange = 9f, SpellInterval = 0.5f;
-    private float _nextSpell;
+    /// <summary>How fast the players walk their round (a circle of 8 m through where they start); 0 stands.</summary>
+    public static float WalkSpeed;
+    private float _nextSpell, _walked;
+    private Vector3 _start;
 
     public PlayerHealthContainer Health => GetComponent<PlayerHealthContainer>();
 
@@ -65,6 +68,12 @@ public class GameplayPlayer : NetworkBehaviour
 
     private void Update()
     {
+        if (IsServer && WalkSpeed > 0f && Health.CurrentHealth > 0f)
+        {
+            if (_walked == 0f) _start = transform.position;
+            _walked += WalkSpeed * Time.deltaTime / 8f;
+            transform.position = _start + new Vector3(8f - 8f * Mathf.Cos(_walked), 0f, 8f * Mathf.Sin(_walked));
+        }
         if (!IsServer || !SpellsOn || Health.CurrentHealth <= 0f || Time.time < _nextSpell) return;
         _nextSpell = Time.time + SpellInterval;
         EnemyHealthContainer best = null;

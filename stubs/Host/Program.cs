@@ -23,6 +23,7 @@ internal static class Program
   --waves N             waves in the level (default 8), --wave-seconds S each (default 20)
   --health H            the player's health (default 100); --spell-damage D per spell (default 15)
   --quiet               the player casts no spells
+  --walk V              the player walks a round of 8 m radius at V m/s (default 0: stands)
   --keys T:K+K          keys pressed at game second T, e.g. 5:ctrl+shift+m (repeatable)
   --spawn T:NAME@D      spawn an enemy (Crabling, Spitter, ..., or a monster such as Urchin) D m from the player at T
   --kill T:NAME         kill every living enemy of that name at T
@@ -37,7 +38,7 @@ internal static class Program
     private sealed class Options
     {
         public string Game = "game";
-        public float Seconds = 60f, WaveSeconds = 20f, Health = 100f, SpellDamage = 15f;
+        public float Seconds = 60f, WaveSeconds = 20f, Health = 100f, SpellDamage = 15f, Walk;
         public int Waves = 8, Seed = 1, Host = -1, Join = -1;
         public bool Quiet, Kit;
         public readonly List<(float at, string what, string arg)> Events = new();
@@ -73,6 +74,7 @@ internal static class Program
                 case "--health": o.Health = F(Next()); break;
                 case "--spell-damage": o.SpellDamage = F(Next()); break;
                 case "--quiet": o.Quiet = true; break;
+                case "--walk": o.Walk = F(Next()); break;
                 case "--seed": o.Seed = int.Parse(Next()); break;
                 case "--kit": o.Kit = true; break;
                 case "--host": o.Host = int.Parse(Next()); break;
@@ -102,6 +104,7 @@ internal static class Program
             Keyboard.current = new Keyboard();
             GameplayPlayer.SpellsOn = !_o.Quiet;
             GameplayPlayer.SpellDamage = _o.SpellDamage;
+            GameplayPlayer.WalkSpeed = _o.Walk;
             var camera = new GameObject("Main Camera").AddComponent<Camera>();
             camera.transform.position = new Vector3(0f, 14f, -12f);
             camera.transform.LookAt(Vector3.zero);
