@@ -703,9 +703,14 @@ internal static class FrogMotion {
 
     public static int LiveWarnings() {
         int n = 0;
-        foreach (var f in Frogs.Values)
-            foreach (var g in f.Warnings)
-                if (g != null && !g.WasCollected) n++;
+        foreach (var f in Frogs.Values) n += LiveWarnings(f);
+        return n;
+    }
+
+    static int LiveWarnings(Frog f) {
+        int n = 0;
+        foreach (var g in f.Warnings)
+            if (g != null && !g.WasCollected) n++;
         return n;
     }
 
@@ -803,11 +808,7 @@ internal static class FrogMotion {
     public static int WarningsOf(Transform leapVisual) {
         if (leapVisual == null || leapVisual.WasCollected) return 0;
         foreach (var f in Frogs.Values) {
-            if (f.LeapVisual == null || f.LeapVisual.WasCollected || f.LeapVisual.Pointer != leapVisual.Pointer) continue;
-            int n = 0;
-            foreach (var g in f.Warnings)
-                if (g != null && !g.WasCollected) n++;
-            return n;
+            if (f.LeapVisual != null && !f.LeapVisual.WasCollected && f.LeapVisual.Pointer == leapVisual.Pointer) return LiveWarnings(f);
         }
         return 0;
     }

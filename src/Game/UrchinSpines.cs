@@ -496,11 +496,13 @@ namespace SpellBrigadeMonsters.Game
                     f.LastPos = f.P.transform.position;
                     // A hit, or a destroy the game started and Keep let through, ends the flight
                     // where it is.
-                    if (Hit.Contains(f.Ptr) || DestroyPtr(f.P) != IntPtr.Zero)
+                    bool hit = Hit.Contains(f.Ptr);
+                    var destroying = DestroyPtr(f.P);
+                    if (hit || destroying != IntPtr.Zero)
                     {
-                        f.Destroy0 = DestroyPtr(f.P);
+                        f.Destroy0 = destroying;
                         Flights.RemoveAt(i);
-                        if (Hit.Contains(f.Ptr)) Dropped++;
+                        if (hit) Dropped++;
                         continue;
                     }
                     float age = now - f.Born;
