@@ -92,20 +92,12 @@ namespace StandIn
                 if (c.Destroyed) continue;
                 var copy = (Component)c.CloneAsset();
                 copy.Awoken = false;
-                if (copy is Transform ct) typeof(Transform).GetField("Children", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(ct, new List<Transform>());
                 go.Attach(copy);
                 map[c] = copy;
                 copy.OnCloned();
             }
-            var parentField = typeof(Transform).GetField("_parent", BindingFlags.Instance | BindingFlags.NonPublic)!;
-            parentField.SetValue(go.transform, null);
             foreach (var child in src.transform.Children)
-            {
-                if (child.Destroyed) continue;
-                var cg = CloneTree(child.gameObject, map);
-                parentField.SetValue(cg.transform, go.transform);
-                go.transform.Children.Add(cg.transform);
-            }
+                if (!child.Destroyed) go.transform.Adopt(CloneTree(child.gameObject, map).transform);
             return go;
         }
 

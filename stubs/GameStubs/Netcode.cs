@@ -71,21 +71,17 @@ namespace Unity.Netcode
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool StartHost()
-        {
-            if (IsListening) return false;
-            IsServer = IsClient = IsListening = true;
-            LocalClientId = ServerClientId;
-            CustomMessagingManager = new CustomMessagingManager(this);
-            Link?.Listen(this);
-            return true;
-        }
+        public bool StartHost() => Listen(asClientToo: true);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool StartServer()
+        public bool StartServer() => Listen(asClientToo: false);
+
+        private bool Listen(bool asClientToo)
         {
             if (IsListening) return false;
             IsServer = IsListening = true;
+            IsClient = asClientToo;
+            LocalClientId = ServerClientId;
             CustomMessagingManager = new CustomMessagingManager(this);
             Link?.Listen(this);
             return true;

@@ -188,13 +188,16 @@ namespace UnityEngine
 
     public class Transform : Component, IEnumerable
     {
-        internal readonly List<Transform> Children = new();
+        internal List<Transform> Children = new();
         private Transform _parent;
         public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
 
-        protected internal override void OnCloned() { }
+        /// <summary>A copied transform starts with no parent and no children; the copy of the tree adopts them.</summary>
+        protected internal override void OnCloned() { Children = new(); _parent = null; }
+
+        internal void Adopt(Transform child) { child._parent = this; Children.Add(child); }
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
         public Transform root { get { var t = this; while (!(t._parent is null)) t = t._parent; return t; } }
