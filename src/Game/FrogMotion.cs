@@ -265,6 +265,7 @@ internal static class FrogMotion {
                     if (f.Playing) EndLeap(f, f.VisRoot.TransformPoint(f.BaseLocal), time);
                     f.Pin = false;
                     f.Pending = false;
+                    MainBlink(f, false);
                 }
                 continue;
             }

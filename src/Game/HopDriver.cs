@@ -31,6 +31,8 @@ internal static class HopDriver
         public Vector3 From = Vector3.zero;
         /// Metres the leap was told to cover.
         public float Wanted;
+        /// Seconds the drawn frog trails its navigator, read at take-off.
+        public float Lag;
         /// When the order went out; a leap that never appears in the wave is abandoned.
         public float OrderedAt;
         /// The wave's u as the last Continue saw it, so a leap the game abandoned
@@ -265,16 +267,17 @@ internal static class HopDriver
             h.Landed = true;
             Unlock(h);
             h.From = nav.transform.position;
-            SnapshotLag(nav);
+            h.Lag = SnapshotLag(nav);
             Vector3 w = h.Target - h.From; w.y = 0f;
             h.Wanted = w.magnitude;
             h.Tries = 0;
             if (h.Number <= 2 || KitSelfTest.Active) Diagnose(h, "take-off");
         }
-        // Steer the navigator toward the point on the leap line the wave has reached.
+        // Steer the navigator toward the point on the leap line the wave will have reached once
+        // the drawn frog's lag has passed, so the drawn frog follows the wave.
         if (u < 0.92)
         {
-            float tProg = HopMotion.Leap.Progress((float)Math.Min(u, eased));   // eased 0..1 over the wave's horizontal travel
+            float tProg = HopMotion.Leap.Progress((float)Math.Min(u + h.Lag / HopMotion.LeapSeconds, eased));   // eased 0..1 over the wave's horizontal travel
             Vector3 aim = Vector3.Lerp(h.From, h.Target, tProg);
             Vector3 full = nav.GetNavigatorPosition();
             Vector3 d = aim - full;   // navigator-to-point distance

@@ -137,8 +137,8 @@ internal static class SporecapBurst
         {
             var c = kv.Value;
             // Removal waits until after the loop, since the dictionary is being enumerated. A
-            // vanished cap counts as a death for the cloud probe.
-            if (c.Nav == null || c.Nav.WasCollected) { Gone.Add(kv.Key); SporeCloud.Expect(); continue; }
+            // vanished cap whose death was not seen counts as a death for the cloud probe.
+            if (c.Nav == null || c.Nav.WasCollected) { Gone.Add(kv.Key); if (!c.DeathSeen) SporeCloud.Expect(); continue; }
             try
             {
                 bool dead = !c.NavGo.activeInHierarchy
