@@ -63,7 +63,7 @@ internal static class FrogMotion {
         public bool AbortChecked;
         public readonly List<GameObject> Warnings = new();
         public float OffsetReadAt = -10f;
-        public float BaseFps = 40f;
+        public float BaseFps = HopMotion.Framerate;
         public float AnimOffset;
         public double Frame, PrevFrame;
         public bool HasFrame;
@@ -100,7 +100,7 @@ internal static class FrogMotion {
             // The clip clock counts seconds of normal-speed clip at 40 frames per second, so it
             // slows with the shader. For example, at 20 fps, 0.1 s adds 2 frames, which moves the
             // clock on by 0.05.
-            f.Clip += step / 40d;
+            f.Clip += step / HopMotion.Framerate;
         }
         // Only the first six speed changes are logged.
         if (Mathf.Abs(framerate - f.Fps) > 0.5f && _speedLogs++ < 6) {
@@ -115,7 +115,7 @@ internal static class FrogMotion {
         f.Fps = framerate;
         f.AnimOffset = offset;
         // The hop cycle is 28 frames. For example, frame 70 gives cycle 2.5 and phase 0.5.
-        double cycle = frame / 28d;
+        double cycle = frame / HopMotion.HopFrames;
         f.Phase = (float)(cycle - Math.Floor(cycle));
     }
 
@@ -133,7 +133,7 @@ internal static class FrogMotion {
             // Only Leaplings with a visuals root are tracked.
             if (enemy == null || (int)enemy.enemyType != Leapling.EnemyType || enemy.visualsRoot == null) return;
             var visual = enemy.visualsRoot.Find(Leapling.Name + "_Visual");
-            var leap = enemy.visualsRoot.Find("Leapling_LeapVisual");
+            var leap = enemy.visualsRoot.Find(MonsterFactory.LeapVisualName);
             if (visual == null || leap == null) {
                 ModLog.WarnOnce("frog-parts", "Leapling: model parts not found; it hops in place and does not leap.");
                 return;
@@ -205,7 +205,7 @@ internal static class FrogMotion {
         if (f.Fps < 1f) return -1;
         // Seconds until the cycle ends. For example, phase 0.75 at 40 fps gives 0.25 × 28 / 40 =
         // 0.175 s.
-        double boundary = (1.0 - f.Phase) * 28d / f.Fps;
+        double boundary = (1.0 - f.Phase) * HopMotion.HopFrames / f.Fps;
         return ShaderClock.Now + boundary;
     }
 
@@ -281,7 +281,7 @@ internal static class FrogMotion {
             // gives up.
             if (f.Pending) {
                 // A leap starts only when this frame's cycle index is above last frame's.
-                if (Math.Floor(f.Frame / 28d) > Math.Floor(f.PrevFrame / 28d)) {
+                if (Math.Floor(f.Frame / HopMotion.HopFrames) > Math.Floor(f.PrevFrame / HopMotion.HopFrames)) {
                     MainBlink(f, false);
                     BeginLeap(f, modelOffset);
                 } else if (time - f.PendingSince > 3f) {
@@ -297,8 +297,8 @@ internal static class FrogMotion {
             if (f.Playing) {
                 // Clip seconds since the leap began, turned back into 40 fps frames. The leap clip
                 // is 56 frames, so u runs 0 to 1.
-                float frame = (float)((f.Clip - f.LeapClip0) * 40d);
-                float u = frame / 56f;
+                float frame = (float)((f.Clip - f.LeapClip0) * HopMotion.Framerate);
+                float u = frame / HopMotion.LeapFrames;
                 f.LeapU = u;
                 // Capped below 56 so the last frame does not wrap to frame 0.
                 SetLeapFrame(f, Mathf.Min(frame, 55.99f));
@@ -359,7 +359,7 @@ internal static class FrogMotion {
                     float charge = Charge(u);
                     Vector3 wobble = charge > 0f
                         ? f.Facing * Vector3.right * (0.07f * charge * f.Visual.localScale.x
-                            * Mathf.Sin(69.11504f * u * 56f / 40f))
+                            * Mathf.Sin(69.11504f * u * HopMotion.LeapFrames / HopMotion.Framerate))
                         : Vector3.zero;
                     f.LeapVisual.SetPositionAndRotation(normal + wobble, f.Facing);
                     f.LeapVisual.localScale = Vector3.Scale(f.Visual.localScale, ChargeScale(u));
@@ -376,7 +376,7 @@ internal static class FrogMotion {
 
             // The model follows the hitbox's recorded path a little behind, its offset easing
             // away over the hop.
-            float actual = (phase - reset + Lead) * 0.7f;
+            float actual = (phase - reset + Lead) * HopMotion.Period;
             // The recorded hitbox position, moved by the model's current offset from the hitbox.
             Vector3 predicted = f.Track.At(f.Clip - actual) + (home - rootPos);
             if (!f.HasSample) { f.LastSample = predicted; f.HasSample = true; }
@@ -482,13 +482,13 @@ internal static class FrogMotion {
         // 14 at clock 100 s gives 0.14. Before 0.05 s the speed is 0, which shows frame 0.
         float speed = t > 0.05 ? (float)(clamped / t) : 0f;
         _mpb.SetFloat(FramerateId, speed);
-        _mpb.SetFloat(FramesId, 56f);
+        _mpb.SetFloat(FramesId, HopMotion.LeapFrames);
         _mpb.SetFloat(OffsetId, 0f);
-        float intensity = Charge(clamped / 56f);
+        float intensity = Charge(clamped / HopMotion.LeapFrames);
         // Flicker while charged, speeding up over the wind-up.
         float sparks = 0f;
         if (intensity > 0.15f) {
-            float s = clamped / 40f;
+            float s = clamped / HopMotion.Framerate;
             // The pulse count grows with the square of time, so the flicker speeds up. Each pulse
             // is lit for its first 35%.
             float pulse = 5f * s + 4.5f * s * s / 0.55f;
@@ -529,7 +529,7 @@ internal static class FrogMotion {
         // Cleared rather than read, so only the values set here reach the leap copy.
         _mpb.Clear();
         _mpb.SetFloat(FramerateId, 0f);
-        _mpb.SetFloat(FramesId, 56f);
+        _mpb.SetFloat(FramesId, HopMotion.LeapFrames);
         if (color.HasValue) _mpb.SetColor(HitColorId, color.Value);
         if (flash >= 0f) _mpb.SetFloat(HitFlashId, flash);
         f.LeapRenderer.SetPropertyBlock(_mpb);
@@ -558,17 +558,17 @@ internal static class FrogMotion {
     static float ShownLeapFrame(Frog f) {
         _mpb ??= new MaterialPropertyBlock();
         f.LeapRenderer.GetPropertyBlock(_mpb);
-        double speed = _mpb.HasFloat(FramerateId) ? _mpb.GetFloat(FramerateId) : 40f;
+        double speed = _mpb.HasFloat(FramerateId) ? _mpb.GetFloat(FramerateId) : HopMotion.Framerate;
         double frame = ShaderClock.Now * speed;
         // Frame within the 56-frame clip.
-        return (float)(frame - Math.Floor(frame / 56d) * 56d);
+        return (float)(frame - Math.Floor(frame / HopMotion.LeapFrames) * HopMotion.LeapFrames);
     }
 
     /// <summary>The leap copy's stretch while it charges, with a wobble along its length.</summary>
     static Vector3 ChargeScale(float u) {
         float c = Charge(u);
         if (c <= 0f) return Vector3.one;
-        float frame = u * 56f / 40f;
+        float frame = u * HopMotion.LeapFrames / HopMotion.Framerate;
         float wobble = 0.06f * c * Mathf.Sin(81.68141f * frame);
         // Charge widens x and z by up to 0.3 and flattens y by 0.25. For example, full charge
         // gives 1.3, 0.75, 1.3 before the wobble, which moves in opposite directions on x and z.
@@ -631,9 +631,9 @@ internal static class FrogMotion {
         // Frames already played into the current 28-frame cycle. LeapClip0 is set back by the same
         // amount so the leap clip starts where the hop left off. For example, Frame 30.5 gives
         // into 2.5, LeapClip0 = Clip − 0.0625 and LeapU = 2.5 / 56.
-        double into = f.Frame - Math.Floor(f.Frame / 28d) * 28d;
-        f.LeapClip0 = f.Clip - into / 40d;
-        f.LeapU = (float)(into / 56d);
+        double into = f.Frame - Math.Floor(f.Frame / HopMotion.HopFrames) * HopMotion.HopFrames;
+        f.LeapClip0 = f.Clip - into / HopMotion.Framerate;
+        f.LeapU = (float)(into / HopMotion.LeapFrames);
         SetLeapFrame(f, (float)into);
         f.LeapRenderer.enabled = true;
         f.MainRenderer.enabled = false;
@@ -656,7 +656,7 @@ internal static class FrogMotion {
         // fps gives 2. A clip at or below 1 fps counts as normal.
         float slow = f.Fps > 1f ? Mathf.Clamp(f.BaseFps / f.Fps, 1f, 4f) : 1f;
         // 1.4 s is the 56-frame leap clip at 40 fps.
-        float untilLand = HopMotion.Leap.AirEnd * 1.4f * slow;
+        float untilLand = HopMotion.Leap.AirEnd * HopMotion.LeapSeconds * slow;
         float size = Mathf.Max(1.4f, MaxOffset * scale);
         float leapStart = Time.time;
         ClearWarnings(f);
@@ -674,7 +674,7 @@ internal static class FrogMotion {
                 }, 0f)?.Go);
         }
         var shadow = Fx.Spawn("Leapling_BlobShadow", Fx.Transparent("shadow", Fx.DiscTex), f.From,
-            new Color(0f, 0f, 0f, 0.5f), 1.4f * HopMotion.Leap.SlideEnd * slow,
+            new Color(0f, 0f, 0f, 0.5f), HopMotion.LeapSeconds * HopMotion.Leap.SlideEnd * slow,
             0.95f * scale, 0.95f * scale, 0.1f, 0.1f, 0f,
             () => {
                 Vector3 at = f.LeapVisual != null && !f.LeapVisual.WasCollected ? f.LeapVisual.position : f.To;
@@ -731,7 +731,7 @@ internal static class FrogMotion {
         if (f.Pin) { f.PinAt = f.To - (f.VisRoot.TransformPoint(f.BaseLocal) - f.Root.position); f.PinUntil = now + 1f; }
         float phase = f.Phase;
         float reset = HopMotion.Hop.Progress(phase);
-        float actual = (phase - reset + Lead) * 0.7f;
+        float actual = (phase - reset + Lead) * HopMotion.Period;
         Vector3 predicted = f.Track.At(f.Clip - actual) + (home - f.Root.position);
         // The model starts at the landing spot and its offset then eases away onto the hitbox's
         // path.
@@ -823,7 +823,7 @@ internal static class FrogMotion {
         _mpb ??= new MaterialPropertyBlock();
         f.LeapRenderer.GetPropertyBlock(_mpb);
         _mpb.SetFloat(FramerateId, framerate);
-        _mpb.SetFloat(FramesId, 56f);
+        _mpb.SetFloat(FramesId, HopMotion.LeapFrames);
         _mpb.SetFloat(OffsetId, offset);
         f.LeapRenderer.SetPropertyBlock(_mpb);
         f.LeapRenderer.enabled = true;

@@ -510,7 +510,7 @@ internal static class Fx {
             sb.Append($"{o.name}: pos {o.transform.position}, bounds {rend.bounds.size}, mat {(rend.sharedMaterial != null ? rend.sharedMaterial.name + "/" + rend.sharedMaterial.shader?.name + " q" + rend.sharedMaterial.renderQueue : "none")}; ");
         }
         // What ground lies below the point, and at what height compared with it.
-        if (UnityEngine.Physics.Raycast(at + Vector3.up * 5f, Vector3.down, out var hit, 10f, ~4, QueryTriggerInteraction.Ignore))
+        if (UnityEngine.Physics.Raycast(at + Vector3.up * 5f, Vector3.down, out var hit, 10f, ~UnityEngine.Physics.IgnoreRaycastLayer, QueryTriggerInteraction.Ignore))
             sb.Append($"ground ray hit {hit.collider.name} at y {hit.point.y:0.00} (NavMesh/at y {at.y:0.00})");
         else sb.Append("ground ray hit nothing");
         return (objs, sb.ToString());

@@ -185,7 +185,7 @@ internal static class KitSelfTest
     private static float OpenYaw(Vector3 me, float preferred, float distance)
     {
         // Layer 2 is Unity's built-in Ignore Raycast layer; every other layer is tested.
-        const int mask = ~(1 << 2);       // everything but Ignore Raycast
+        const int mask = ~Physics.IgnoreRaycastLayer;     // everything but Ignore Raycast
         var cam = Camera.main;
         // Without a main camera an up-and-back direction stands in for the view ray.
         var toCamera = cam != null ? -cam.transform.forward : new Vector3(0f, 0.8f, -0.6f);
@@ -281,7 +281,7 @@ internal static class KitSelfTest
         // The hop clip has 28 frames, so phase 0.5 is frame 14.0. The bands are: below 0.2
         // sitting, 0.2 to 0.3 push-off, 0.3 to 0.74 in the air, 0.74 to 0.82 landing, then sitting
         // again.
-        return $"HOP clip frame {hopPhase * 28f:0.0}/28 (phase {hopPhase:0.00}: {(hopPhase < 0.2f ? "sitting" : hopPhase < 0.3f ? "push-off" : hopPhase < 0.74f ? "in the air" : hopPhase < 0.82f ? "landing" : "sitting")}, " +
+        return $"HOP clip frame {hopPhase * HopMotion.HopFrames:0.0}/28 (phase {hopPhase:0.00}: {(hopPhase < 0.2f ? "sitting" : hopPhase < 0.3f ? "push-off" : hopPhase < 0.74f ? "in the air" : hopPhase < 0.82f ? "landing" : "sitting")}, " +
                $"expected share of the hop {HopMotion.Hop.Progress(hopPhase):0.00}), model {gap.magnitude:0.00} m from its hitbox, clip {fps:0.#}/{baseFps:0.#} fps";
     }
 
@@ -383,7 +383,7 @@ internal static class KitSelfTest
                 t.LastRoot = root;
             }
             // One photograph mid-hop.
-            float now3 = HopMotion.Phase(ShaderClock.Now, 40f, 28, 0f);
+            float now3 = HopMotion.Phase(ShaderClock.Now, HopMotion.Framerate, HopMotion.HopFrames, 0f);
             // The first 40 frames are skipped, and the shot is taken at phase 0.45 to 0.6, inside
             // the "in the air" band.
             if (!shot && ++frame > 40 && now3 > 0.45f && now3 < 0.6f) { Capture("leaplings-mid-hop"); shot = true; }
@@ -901,7 +901,7 @@ internal static class KitSelfTest
                 // used instead. That records an error of 0 and no hitbox gap for such a leap.
                 float modelShare = way.magnitude > 0.5f ? Vector3.Dot(modelOff, way.normalized) / way.magnitude : HopMotion.Leap.Progress(u);
                 LeapErrors.Add(Mathf.Abs(modelShare - HopMotion.Leap.Progress(u)));
-                LeapFrameErrors.Add(Mathf.Abs(clipFrame - u * 56f));
+                LeapFrameErrors.Add(Mathf.Abs(clipFrame - u * HopMotion.LeapFrames));
                 if (way.magnitude > 0.5f)
                 {
                     var hitboxOff = hitbox - from; hitboxOff.y = 0f;
@@ -1118,14 +1118,14 @@ internal static class KitSelfTest
         yield return 1f;
         int clouds = 0;
         foreach (var zone in Object.FindObjectsOfType<StinkbugDamageZone>())
-            if (zone != null && zone.gameObject.name.StartsWith("Sporecap_SporeCloud")
+            if (zone != null && zone.gameObject.name.StartsWith(SporeCloud.Name)
                 && (zone.transform.position - lastSeen).sqrMagnitude < 9f)
                 clouds++;
         // -1 means no spore cloud exists anywhere.
         float nearest = -1f;
         foreach (var zone in Object.FindObjectsOfType<StinkbugDamageZone>())
         {
-            if (zone == null || !zone.gameObject.name.StartsWith("Sporecap_SporeCloud")) continue;
+            if (zone == null || !zone.gameObject.name.StartsWith(SporeCloud.Name)) continue;
             float d = Vector3.Distance(zone.transform.position, lastSeen);
             if (nearest < 0f || d < nearest) nearest = d;
         }

@@ -234,7 +234,7 @@ internal static class MonsterFactory
         MonsterAssets.Loaded? l = MonsterAssets.Load("Leapling_leap");
         if (l == null) { ModLog.Error("Leapling_leap.sbm is missing: Leaplings will not leap."); return; }
         // Only a warning; the clip is still added with whatever it holds.
-        if (l.Data.Frames != 56 || Math.Abs(l.Data.Framerate - 40f) > 0.01f)
+        if (l.Data.Frames != HopMotion.LeapFrames || Math.Abs(l.Data.Framerate - HopMotion.Framerate) > 0.01f)
             ModLog.Warn($"Leapling_leap.sbm has {l.Data.Frames} frames at {l.Data.Framerate} fps; the mod expects 56 at 40.");
 
         var go = new GameObject(LeapVisualName);

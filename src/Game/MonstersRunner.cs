@@ -100,7 +100,7 @@ public class MonstersRunner : MonoBehaviour
 
     public void OnApplicationQuit()
     {
-        ModLog.Step("clean exit");
+        ModLog.Step(ModLog.CleanExit);
     }
 }
 

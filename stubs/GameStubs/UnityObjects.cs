@@ -330,6 +330,8 @@ namespace UnityEngine
     /// <summary>The level has no colliders here: nothing is ever hit.</summary>
     public static class Physics
     {
+        /// <summary>The layer mask of the built-in Ignore Raycast layer (layer 2).</summary>
+        public const int IgnoreRaycastLayer = 4;
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask, QueryTriggerInteraction q)
         { hit = default; return false; }
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q) => false;
