@@ -37,7 +37,7 @@ public class Plugin : BasePlugin
         }
 
         AddComponent<MonstersRunner>();
-        SpellBrigadeMonsters.Game.KitSelfTest.Register();
+        KitSelfTest.Register();
         ModLog.Step("Load: done");
         ModLog.Info($"{Name} {Version} loaded: {string.Join(", ", Monsters.All.Select(m => $"{m.Name} (EnemyType {m.EnemyType})"))}. " +
                     "Every player in a co-op lobby needs this mod: the game refuses joins between players with different prefab lists.");

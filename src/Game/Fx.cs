@@ -23,7 +23,7 @@ internal static class Fx {
     private static MaterialPropertyBlock _mpb;
     private static Material _particleBase;
     private static Texture2D _white;
-    private static UnityEngine.Material _spriteMat;
+    private static Material _spriteMat;
     private static GameObject _root;
     private static readonly List<Decal> Decals = new();
     private static readonly List<PulseFx> Pulses = new();
@@ -89,10 +89,9 @@ internal static class Fx {
         // On a cache hit, `tex` and `additive` are ignored, so a key must always stand for the
         // same texture and blend.
         if (Mats.TryGetValue(key, out var m) && m != null) return m;
-        var particle = vertexColors
+        var shader = vertexColors
             ? Shader.Find("Universal Render Pipeline/Particles/Unlit") ?? Shader.Find("Universal Render Pipeline/Unlit")
             : Shader.Find("Universal Render Pipeline/Unlit") ?? Shader.Find("Universal Render Pipeline/Particles/Unlit");
-        var shader = particle;
         if (shader == null)
         {
             ModLog.WarnOnce("fx-shader", "Effects: no URP Unlit shader found; ground markers are off.");

@@ -172,8 +172,7 @@ internal static class HopDriver
         if (t0 < 0d) return;     // the wave will not show
         // This is used when the Leapling type has no built stats.
         float frogGaitR = 2.5f;   // the speed the wave's walk ran at, for the walk distance
-        MonsterFactory.Built frogGait;
-        if (MonsterFactory.ByType.TryGetValue(Leapling.EnemyType, out frogGait))
+        if (MonsterFactory.ByType.TryGetValue(Leapling.EnemyType, out MonsterFactory.Built frogGait))
             frogGaitR = frogGait.Stats.Speed;
         // The wave starts t0 seconds from now, and the frog keeps walking until then. That wait is
         // clamped to 0..1 s before multiplying by gait speed. Example: start 0.6 s ahead at speed

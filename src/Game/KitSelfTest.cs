@@ -1039,7 +1039,7 @@ internal static class KitSelfTest
         var target = FrogMotion.PlayingTarget();
         // The camera aims between frog and landing spot. Example: frog at (0, 0, 0) and target at
         // (6, 0, 0) give (3, 0, 0).
-        Vector3? middle = leaper != null && target.HasValue ? (leaper.position + target.Value) * 0.5f : (Vector3?)null;
+        Vector3? middle = leaper != null && target.HasValue ? (leaper.position + target.Value) * 0.5f : null;
         if (middle.HasValue) Api?.GetMethod("CloseUp")?.Invoke(null, new object[] { middle.Value, 8f });
         else Check(false, "showcase: a leaping frog was found");
         foreach (var (phase, label) in new[] { (0.25f, "closeup-leap-crouch"), (0.62f, "closeup-leap-air"), (0.86f, "closeup-leap-touch-down") })

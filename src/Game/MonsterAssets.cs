@@ -131,7 +131,7 @@ internal static class MonsterAssets
             return null;
         }
         var mesh = new Mesh();
-        mesh.name = System.IO.Path.GetFileNameWithoutExtension(file);
+        mesh.name = Path.GetFileNameWithoutExtension(file);
         mesh.hideFlags = HideFlags.HideAndDontSave;
         mesh.vertices = new Il2CppStructArray<Vector3>(pos.ToArray());
         mesh.uv = new Il2CppStructArray<Vector2>(uv.ToArray());
@@ -150,7 +150,7 @@ internal static class MonsterAssets
         var tex = new Texture2D(2, 2, TextureFormat.RGBA32, mipChain: true, linear: linear);
         var bytes = File.ReadAllBytes(path);
         if (!ImageConversion.LoadImage(tex, bytes)) { ModLog.Error(file + " could not be decoded."); return null; }
-        tex.name = System.IO.Path.GetFileNameWithoutExtension(file);
+        tex.name = Path.GetFileNameWithoutExtension(file);
         tex.hideFlags = HideFlags.HideAndDontSave;
         tex.wrapMode = TextureWrapMode.Clamp;
         return tex;

@@ -164,8 +164,7 @@ internal static class MonsterFactory
 
         // Collider: the reach is scaled, the centre stays on the feet.
         SbmFile file = a.Data;
-        (float radius, float centerY) hit = HitboxFit.Fit(file.Scale[1] + file.Center[1], file.Scale[2] * 2f, file.Scale[0] * 2f, s);
-        float hitRadius = hit.radius, hitCenterY = hit.centerY;
+        (float hitRadius, float hitCenterY) = HitboxFit.Fit(file.Scale[1] + file.Center[1], file.Scale[2] * 2f, file.Scale[0] * 2f, s);
         SphereCollider? sc = go.GetComponent<SphereCollider>();
         // Fallback used only as the denominator of the nav agent radius ratio below, when the
         // clone has no SphereCollider.

@@ -34,7 +34,7 @@ internal static class SnailTrail
         int n = 0;
         float now = Time.time;
         foreach (var kv in Born)
-            if (now - kv.Value.Item1 > seconds && kv.Value.Item2 != null && !kv.Value.Item2.WasCollected) n++;
+            if (now - kv.Value.birth > seconds && kv.Value.seg != null && !kv.Value.seg.WasCollected) n++;
         return n;
     }
 
@@ -100,7 +100,7 @@ internal static class SnailTrail
             trail.despawnDelay = ModConfig.TrailSeconds.Value;
             if (enemy.enemyDifficultyParameters != null) trail.Construct(enemy.enemyDifficultyParameters);
             var netObj = __instance.GetComponent<NetworkObject>();
-            trail.Initialize(t, netObj != null ? (ulong)netObj.NetworkObjectId : 0UL);
+            trail.Initialize(t, netObj != null ? netObj.NetworkObjectId : 0UL);
             // Keyed by the snail's controller, so OnDespawn can find the trail.
             TrailBySnail[__instance.Pointer] = trail;
         }

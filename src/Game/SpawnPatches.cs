@@ -62,8 +62,7 @@ internal static class SpawnPatches
     [HarmonyPatch(typeof(EnemySpawner), nameof(EnemySpawner.SpawnEnemy))]
     private static void AfterSpawn(EnemySpawner __instance, NetworkObject enemy, Vector3 position, EnemySpawnRotation enemySpawnRotation)
     {
-        var hit = Monsters.Leapling;
-        if (_inPack || !MonsterFactory.IsOurs(enemy, out var built) || built!.Def != hit) return;
+        if (_inPack || !MonsterFactory.IsOurs(enemy, out var built) || built.Def != Monsters.Leapling) return;
         // The first Leapling is already spawned, so a pack size of 4 adds 3 more. A size of 1 or
         // less adds none.
         int more = ModConfig.LeaplingPackSize.Value - 1;

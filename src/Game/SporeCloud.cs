@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using BepInEx.Bootstrap;
 using HarmonyLib;
 using UnityEngine;
 using static SpellBrigadeMonsters.Core.Monsters;

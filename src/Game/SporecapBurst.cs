@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Globalization;
-using BepInEx.Bootstrap;
 using HarmonyLib;
 using Unity.Netcode;
 using UnityEngine;
@@ -162,7 +161,6 @@ internal static class SporecapBurst
                 float from = NearestPlayer(c.Nav.transform.position);
                 // With no players, NearestPlayer returns float.MaxValue, so nothing triggers.
                 if (from > ModConfig.BurstTriggerRange.Value) continue;
-                Vector3 at = c.Nav.transform.position;
                 LeapNet.Broadcast(Prefix + ";" + kv.Key.ToString(CultureInfo.InvariantCulture));
                 BeginWindUp(c);
                 // Hold still so the visible burst happens where the warning ring is.

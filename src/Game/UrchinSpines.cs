@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using HarmonyLib;
-using Il2CppInterop.Runtime.InteropTypes;
 using UnityEngine;
 using UnityEngine.Rendering;
 using SpellBrigadeMonsters.Core;
@@ -36,8 +35,6 @@ namespace SpellBrigadeMonsters.Game
         public static bool Verbose;
 
         private static Flight _reviving;
-        private static bool _loggedDestroy0;
-        private static bool _loggedParent;
         private static int _hitLogs;
 
         public static int Fired { get; private set; }
@@ -92,10 +89,9 @@ namespace SpellBrigadeMonsters.Game
 
             // The spike is drawn at 0.81 of the prefab's visual size and a shard at 0.5. Both keep
             // the prefab's hit radius.
-            var prefab = MakeSpine(source, holder, SpineName, SpineVisualName, 0.81f);
-            _spinePrefab = prefab;
+            _spinePrefab = MakeSpine(source, holder, SpineName, SpineVisualName, 0.81f);
             _shardPrefab = MakeSpine(source, holder, ShardName, ShardVisualName, 0.5f);
-            shooter.projectilePrefab = prefab;
+            shooter.projectilePrefab = _spinePrefab;
             ModLog.Info("Urchin: cluster spike and shard projectiles ready (material shader "
                 + (SpineMaterial(null)?.shader?.name ?? "none") + ").");
         }
@@ -312,7 +308,7 @@ namespace SpellBrigadeMonsters.Game
             // be the same object; no coroutine gives IntPtr.Zero.
             return p.destroyCoroutine == null
                 ? IntPtr.Zero
-                : ((Il2CppObjectBase)p.destroyCoroutine).Pointer;
+                : p.destroyCoroutine.Pointer;
         }
 
         public static int Splits { get; private set; }
@@ -335,7 +331,6 @@ namespace SpellBrigadeMonsters.Game
             // WasCollected is tested before GetComponent, so a freed owner or spawner is not used.
             var spawner = owner != null && !owner.WasCollected ? owner.GetComponent<EnemyProjectileSpawner>() : null;
             var dark = spawner != null && !spawner.WasCollected ? spawner.darkEffectHandler : null;
-            EnemyDifficultyParameters diff = null;
             if (OwnerDead(owner) || dark == null)
             {
                 var stand = StandIn();
@@ -346,11 +341,11 @@ namespace SpellBrigadeMonsters.Game
                         spawner = owner.GetComponent<EnemyProjectileSpawner>();
                 }
             }
-            diff = f.P.enemyDifficultyParameters;
+            var diff = f.P.enemyDifficultyParameters;
             // The split's own destroy is marked as allowed before it is started, because
             // StartFastDestroy is patched by KeepFast and would otherwise be skipped while the
             // urchin is dead; Keep removes the mark on use.
-            Allow.Add(((Il2CppObjectBase)f.P).Pointer);
+            Allow.Add(f.P.Pointer);
             f.P.StartFastDestroy(); // the spike ends there even if its owner is alive
 
             Splits++;
@@ -397,13 +392,13 @@ namespace SpellBrigadeMonsters.Game
         /// </summary>
         private static void Recoil(Vector3 at)
         {
-            var root = Upright.Nearest(Core.Monsters.Urchin.Name, at, 2.5f);
+            var root = Upright.Nearest(Monsters.Urchin.Name, at, 2.5f);
             if (root == null) return;
             float now = Time.time;
             // Puffs are throttled per urchin by its native pointer.
-            if (LastPuff.TryGetValue(((Il2CppObjectBase)root).Pointer, out var last) && now - last < 0.35f)
+            if (LastPuff.TryGetValue(root.Pointer, out var last) && now - last < 0.35f)
                 return;
-            LastPuff[((Il2CppObjectBase)root).Pointer] = now;
+            LastPuff[root.Pointer] = now;
             // Clearing bounds the table at 256 entries; each urchin may puff once more right
             // after.
             if (LastPuff.Count > 256) LastPuff.Clear();
