@@ -59,13 +59,13 @@ internal static class DangerCircle
                         Source = np.Prefab.name + "'s death projectile (" + _prefab.name + ")";
                     }
                     // the dive attack's indicator, as a fallback
-                    var dive2 = np.Prefab.GetComponentInChildren<DiveBehaviour>(true);
-                    var dd = dive2 != null ? dive2.circleDangerIndicatorPrefab : null;
-                    var ind = dd != null ? dd.GetComponent<CircleDangerIndicator>() : null;
+                    var diver = np.Prefab.GetComponentInChildren<DiveBehaviour>(true);
+                    var diveIndicator = diver != null ? diver.circleDangerIndicatorPrefab : null;
+                    var ind = diveIndicator != null ? diveIndicator.GetComponent<CircleDangerIndicator>() : null;
                     if (ind != null && dive == null)
                     {
                         dive = ind;
-                        diveSource = np.Prefab.name + "'s dive attack (" + dd!.name + ")";
+                        diveSource = np.Prefab.name + "'s dive attack (" + diveIndicator!.name + ")";
                     }
                 }
             }

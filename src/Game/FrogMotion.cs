@@ -271,7 +271,7 @@ internal static class FrogMotion {
             }
             ReadClip(f, now);
             float phase = f.Phase;
-            float reset = HopMotion.Hop.Progress(phase);
+            float progress = HopMotion.Hop.Progress(phase);
             var rootPos = f.Root.position;
             f.Track.Add(f.Clip, rootPos);
             var home = f.VisRoot.TransformPoint(f.BaseLocal);
@@ -336,7 +336,7 @@ internal static class FrogMotion {
                 if (u < 1f) {
                     // In the air the model follows the leap's arc and the hitbox is pinned under it.
                     float p = HopMotion.Leap.Progress(u);
-                    Vector3 normal = Vector3.Lerp(f.From, f.To, p);
+                    Vector3 onArc = Vector3.Lerp(f.From, f.To, p);
                     // The trace records the shown frame, arc progress, and the share of the leap
                     // the hitbox has covered.
                     if (ReferenceEquals(_traceFrog, f)) {
@@ -352,16 +352,16 @@ internal static class FrogMotion {
                     f.Pin = true;
                     // The hitbox is pinned under the drawn model. LateTick writes PinAt after the
                     // game's own update.
-                    f.PinAt = normal - modelOffset;
-                    f.Visual.SetPositionAndRotation(normal, f.Facing);
-                    f.Drawn = normal;
+                    f.PinAt = onArc - modelOffset;
+                    f.Visual.SetPositionAndRotation(onArc, f.Facing);
+                    f.Drawn = onArc;
                     f.HasDrawn = true;
                     float charge = Charge(u);
                     Vector3 wobble = charge > 0f
                         ? f.Facing * Vector3.right * (0.07f * charge * f.Visual.localScale.x
                             * Mathf.Sin(69.11504f * u * HopMotion.LeapFrames / HopMotion.Framerate))
                         : Vector3.zero;
-                    f.LeapVisual.SetPositionAndRotation(normal + wobble, f.Facing);
+                    f.LeapVisual.SetPositionAndRotation(onArc + wobble, f.Facing);
                     f.LeapVisual.localScale = Vector3.Scale(f.Visual.localScale, ChargeScale(u));
                     continue;
                 }
@@ -376,9 +376,9 @@ internal static class FrogMotion {
 
             // The model follows the hitbox's recorded path a little behind, its offset easing
             // away over the hop.
-            float actual = (phase - reset + Lead) * HopMotion.Period;
+            float delay = (phase - progress + Lead) * HopMotion.Period;
             // The recorded hitbox position, moved by the model's current offset from the hitbox.
-            Vector3 predicted = f.Track.At(f.Clip - actual) + (home - rootPos);
+            Vector3 predicted = f.Track.At(f.Clip - delay) + (home - rootPos);
             if (!f.HasSample) { f.LastSample = predicted; f.HasSample = true; }
             Vector3 drift = predicted - f.LastSample;
             drift.y = 0f;
@@ -389,9 +389,9 @@ internal static class FrogMotion {
             f.LastPhase = phase;
             float remaining = 1f - last;
             // Share of the remaining hop progress covered this frame, so the offset reaches zero
-            // when the hop's progress reaches 1. For example, with last 0.4 and reset 0.7,
+            // when the hop's progress reaches 1. For example, with last 0.4 and progress 0.7,
             // remaining is 0.6, share is 0.5 and the offset halves.
-            float share = remaining > 0.0001f ? Mathf.Clamp01((reset - last) / remaining) : 0f;
+            float share = remaining > 0.0001f ? Mathf.Clamp01((progress - last) / remaining) : 0f;
 
             // Held while wound up and for HoldSeconds after landing.
             bool hold = f.Pending || time < f.HoldUntil;
@@ -613,13 +613,13 @@ internal static class FrogMotion {
     }
 
     /// <summary>Starts the leap: the leap copy takes over from the model, facing the landing spot, at the clip's place in its cycle.</summary>
-    static void BeginLeap(Frog f, Vector3 lift) {
+    static void BeginLeap(Frog f, Vector3 modelOffset) {
         f.Pending = false;
         f.Playing = true;
         f.From = f.Visual.position;
         // The order names a hitbox point. Adding the model's offset from the hitbox turns it into
         // the point where the model lands. EndLeap subtracts that offset again to pin the hitbox.
-        f.To += lift;
+        f.To += modelOffset;
         Vector3 dir = f.To - f.From;
         dir.y = 0f;
         Quaternion local = Quaternion.Inverse(f.Root.rotation) * f.Visual.rotation;
@@ -730,9 +730,9 @@ internal static class FrogMotion {
         // A pinned hitbox moves to the point under the landing spot for up to 1 s.
         if (f.Pin) { f.PinAt = f.To - (f.VisRoot.TransformPoint(f.BaseLocal) - f.Root.position); f.PinUntil = now + 1f; }
         float phase = f.Phase;
-        float reset = HopMotion.Hop.Progress(phase);
-        float actual = (phase - reset + Lead) * HopMotion.Period;
-        Vector3 predicted = f.Track.At(f.Clip - actual) + (home - f.Root.position);
+        float progress = HopMotion.Hop.Progress(phase);
+        float delay = (phase - progress + Lead) * HopMotion.Period;
+        Vector3 predicted = f.Track.At(f.Clip - delay) + (home - f.Root.position);
         // The model starts at the landing spot and its offset then eases away onto the hitbox's
         // path.
         f.Offset = f.To - predicted;

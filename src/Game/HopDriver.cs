@@ -23,7 +23,7 @@ internal static class HopDriver
         public float NextLeapAt;
         public bool Leaping;
         public bool Locked;
-        public bool Landed;
+        public bool TookOff;
         public double Start;
         public Vector3 Target;
         public int Number;
@@ -171,21 +171,21 @@ internal static class HopDriver
         double t0 = FrogMotion.PlanStart(nav.NetworkObjectId);
         if (t0 < 0d) return;     // the wave will not show
         // This is used when the Leapling type has no built stats.
-        float frogGaitR = 2.5f;   // the speed the wave's walk ran at, for the walk distance
-        if (MonsterFactory.ByType.TryGetValue(Leapling.EnemyType, out MonsterFactory.Built frogGait))
-            frogGaitR = frogGait.Stats.Speed;
+        float gaitSpeed = 2.5f;   // the speed the wave's walk ran at, for the walk distance
+        if (MonsterFactory.ByType.TryGetValue(Leapling.EnemyType, out MonsterFactory.Built built))
+            gaitSpeed = built.Stats.Speed;
         // The wave starts t0 seconds from now, and the frog keeps walking until then. That wait is
         // clamped to 0..1 s before multiplying by gait speed. Example: start 0.6 s ahead at speed
         // 2.5 gives 1.5 m walked before take-off.
-        float walk = Mathf.Clamp((float)(t0 - ShaderClock.Now), 0f, 1f) * frogGaitR;
+        float walk = Mathf.Clamp((float)(t0 - ShaderClock.Now), 0f, 1f) * gaitSpeed;
         float minD = _testMin && KitSelfTest.Active ? 2.8f : ModConfig.LeapMinDistance.Value;
         // A result of zero or less means no leap fits the distance left after the walk.
         float dist = LeapPlan.Length(d - walk, minD, ModConfig.LeapMaxDistance.Value);
         if (dist <= 0f) return;
-        Vector3 taw = p.Value - root; taw.y = 0f;
+        Vector3 toPlayer = p.Value - root; toPlayer.y = 0f;
         // The spot sits along the flat direction to the player, past the walk as well as the leap.
         // Example: 1.5 m walk plus a 6 m leap lands 7.5 m from the root.
-        Vector3 land = root + taw.normalized * (walk + dist);
+        Vector3 land = root + toPlayer.normalized * (walk + dist);
         // This snaps the spot to walkable ground within 1.5 m. Failing returns without touching
         // NextLeapAt, so the leap is tried again next tick.
         if (!NavMesh.SamplePosition(land, out NavMeshHit hit, 1.5f, NavMesh.AllAreas)) return;
@@ -193,10 +193,10 @@ internal static class HopDriver
         // A wall between the frog and the spot: land just short of it.
         if (NavMesh.Raycast(root, land, out NavMeshHit wall, NavMesh.AllAreas))
         {
-            Vector3 inn = root - wall.position; inn.y = 0f;
+            Vector3 toFrog = root - wall.position; toFrog.y = 0f;
             // The spot is pulled 0.4 m back from the wall toward the frog. If the frog stands on
             // the hit point, the direction is undefined and the hit point itself is used.
-            land = wall.position + (inn.sqrMagnitude > 1e-4f ? inn.normalized * 0.4f : Vector3.zero);
+            land = wall.position + (toFrog.sqrMagnitude > 1e-4f ? toFrog.normalized * 0.4f : Vector3.zero);
             Vector3 w = land - root; w.y = 0f;
             dist = w.magnitude - walk;   // now covered from the ground point
             if (dist < 2f) { return; }   // not worth stopping this close to the wall
@@ -205,7 +205,7 @@ internal static class HopDriver
         if (!FrogMotion.Order(order, true, out t0)) return;
         LeapNet.Broadcast(order);
         h.Leaping = true;
-        h.Locked = h.Landed = false;
+        h.Locked = h.TookOff = false;
         h.Start = t0;
         h.OrderedAt = now;
         // -1 marks a leap not yet seen in flight. If it ends without being seen, it is not
@@ -261,9 +261,9 @@ internal static class HopDriver
         float eased = HopMotion.Leap.SlideEnd;
         // This is the first tick past PushStart. Our lock is released, and the leap line is
         // measured from where the frog really stands.
-        if (!h.Landed)
+        if (!h.TookOff)
         {
-            h.Landed = true;
+            h.TookOff = true;
             Unlock(h);
             h.From = nav.transform.position;
             h.Lag = SnapshotLag(nav);
@@ -360,8 +360,8 @@ internal static class HopDriver
         h.CheckAt = -1f;
         EnemyNavigationController nav = h.Nav;
         if (h.Number > 3 && !KitSelfTest.Active) return;   // only Leap 1-3 and the test hop are checked
-        Vector3 taNav = nav.GetNavigatorPosition() - h.Target, root = nav.transform.position - h.Target;
-        taNav.y = root.y = 0f;
+        Vector3 navOff = nav.GetNavigatorPosition() - h.Target, root = nav.transform.position - h.Target;
+        navOff.y = root.y = 0f;
         Checks++;
         // How far the DRAWN frog still is from the ordered spot, half a second
         // after the leap ended.
@@ -369,7 +369,7 @@ internal static class HopDriver
         LastStillLocked = nav.IsMovementLocked();
         LastOurLockHeld = h.Locked;
         ModLog.Info($"Leap {h.Number} check: 0.5 s after landing the pathfinding agent is " +
-                    $"{taNav.magnitude:0.00} m and the Leapling {root.magnitude:0.00} m " +
+                    $"{navOff.magnitude:0.00} m and the Leapling {root.magnitude:0.00} m " +
                     $"from the landing spot; movement {(nav.IsMovementLocked() ? (h.Locked ? "still LOCKED by the mod" : "locked by the game (freeze or knockback)") : "free")}.");
     }
 

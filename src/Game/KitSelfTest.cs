@@ -346,7 +346,7 @@ internal static class KitSelfTest
         Quiet(true);
         int slides0 = FrogMotion.Slides;
         var tracks = new Dictionary<IntPtr, Track>();
-        var now = new List<(IntPtr, Vector3, Vector3)>();
+        var frogs = new List<(IntPtr, Vector3, Vector3)>();
         bool shot = false;
         int frame = 0;
         // 2.8 s of real time, sampling every tracked frog each frame.
@@ -354,27 +354,27 @@ internal static class KitSelfTest
 
         while (Time.realtimeSinceStartup < end)
         {
-            FrogMotion.All(now);
-            foreach (var (ptr, model, root) in now)
+            FrogMotion.All(frogs);
+            foreach (var (ptr, model, root) in frogs)
             {
                 var gap = model - root; gap.y = 0f;
                 if (tracks.TryGetValue(ptr, out var t) && Time.deltaTime > 0f)
                 {
-                    var step = model - t.LastModel; var step2 = root - t.LastRoot;
-                    step.y = step2.y = 0f;
+                    var step = model - t.LastModel; var rootStep = root - t.LastRoot;
+                    step.y = rootStep.y = 0f;
                     // This is path length, not displacement, so a frog hopping back and forth
                     // still adds up.
-                    t.RootTravel += step2.magnitude;
+                    t.RootTravel += rootStep.magnitude;
                     // The model's speed over 0.05 s buckets: still buckets are the frog sitting between hops.
-                    float now2 = Time.time;
-                    if (now2 - t.BucketAt >= 0.05f)
+                    float time = Time.time;
+                    if (time - t.BucketAt >= 0.05f)
                     {
                         var stepSum = model - t.BucketModel; stepSum.y = 0f;
                         // A bucket whose model moved under 0.1 m/s counts as still. Example: 0.004
                         // m in 0.05 s is 0.08 m/s, so it is still. The first bucket only seeds the
                         // start point, since BucketAt is -1 until then.
-                        if (t.BucketAt >= 0f) { t.Frames++; if (stepSum.magnitude / (now2 - t.BucketAt) < 0.1f) t.Still++; }
-                        t.BucketModel = model; t.BucketAt = now2;
+                        if (t.BucketAt >= 0f) { t.Frames++; if (stepSum.magnitude / (time - t.BucketAt) < 0.1f) t.Still++; }
+                        t.BucketModel = model; t.BucketAt = time;
                     }
                 }
                 else if (t == null) tracks[ptr] = t = new Track();
@@ -383,20 +383,20 @@ internal static class KitSelfTest
                 t.LastRoot = root;
             }
             // One photograph mid-hop.
-            float now3 = HopMotion.Phase(ShaderClock.Now, HopMotion.Framerate, HopMotion.HopFrames, 0f);
+            float hopPhase = HopMotion.Phase(ShaderClock.Now, HopMotion.Framerate, HopMotion.HopFrames, 0f);
             // The first 40 frames are skipped, and the shot is taken at phase 0.45 to 0.6, inside
             // the "in the air" band.
-            if (!shot && ++frame > 40 && now3 > 0.45f && now3 < 0.6f) { Capture("leaplings-mid-hop"); shot = true; }
+            if (!shot && ++frame > 40 && hopPhase > 0.45f && hopPhase < 0.6f) { Capture("leaplings-mid-hop"); shot = true; }
             yield return null;
         }
 
         Quiet(false);
 
-        Track best = null; float gap0 = 0f;
+        Track best = null; float maxGap = 0f;
         var moved = new List<Track>();
         foreach (var t in tracks.Values)
         {
-            gap0 = Mathf.Max(gap0, t.MaxGap);
+            maxGap = Mathf.Max(maxGap, t.MaxGap);
             if (best == null || t.RootTravel > best.RootTravel) best = t;
             // A mover has more than 0.8 m of travel and more than 10 buckets, at least about 0.5 s
             // of game time.
@@ -409,13 +409,13 @@ internal static class KitSelfTest
         var rep = moved.Count > 0 ? moved[moved.Count / 2] : best;
         var stillFraction = rep.Frames > 0 ? (float)rep.Still / rep.Frames : 0f;
         Mark($"hop: {tracks.Count} Leaplings followed, {moved.Count} moved; furthest {best.RootTravel:0.00} m; median mover {rep.RootTravel:0.00} m, " +
-             $"model still in {stillFraction:P0} of {rep.Frames} looks; any model at most {gap0:0.00} m from its hitbox");
+             $"model still in {stillFraction:P0} of {rep.Frames} looks; any model at most {maxGap:0.00} m from its hitbox");
 
         Check(best.RootTravel > 0.5f, $"a Leapling moved ({best.RootTravel:0.00} m in 2.8 s)");
         // A hop cycle that is never still, or still most of the time, fails. The accepted window
         // is 15 % to 65 %.
         Check(stillFraction > 0.15f && stillFraction < 0.65f, $"its model sits still between hops ({stillFraction:P0} of frames still; expect about 40 %)");
-        Check(gap0 < 2f, $"models stay near their hitboxes ({gap0:0.00} m max)");
+        Check(maxGap < 2f, $"models stay near their hitboxes ({maxGap:0.00} m max)");
         Check(FrogMotion.Slides - slides0 <= 1, $"no model would have teleported while hopping ({FrogMotion.Slides - slides0} catch-up slides)");
     }
 

@@ -199,9 +199,9 @@ internal static class MonsterFactory
         if (navPrefab != null)
         {
             // The edits go to a copy under _holder, and navPrefab itself is left unchanged.
-            GameObject nav2 = UnityEngine.Object.Instantiate(navPrefab, _holder!.transform);
-            nav2.name = def.PrefabName + "_Navigator";
-            NavMeshAgent? ag = nav2.GetComponent<NavMeshAgent>();
+            GameObject navCopy = UnityEngine.Object.Instantiate(navPrefab, _holder!.transform);
+            navCopy.name = def.PrefabName + "_Navigator";
+            NavMeshAgent? ag = navCopy.GetComponent<NavMeshAgent>();
             if (ag != null)
             {
                 ag.speed = stats.Speed;
@@ -212,7 +212,7 @@ internal static class MonsterFactory
                 // 0.5 becomes 0.75. The 0.05 floor avoids dividing by a zero radius.
                 ag.radius = ag.radius * Mathf.Clamp(hitRadius / Mathf.Max(0.05f, vanillaRadius), 0.5f, 3.0f);
             }
-            nav!.navigatorPrefab = nav2;
+            nav!.navigatorPrefab = navCopy;
         }
 
         NetworkObject no = go.GetComponent<NetworkObject>()!;

@@ -76,9 +76,9 @@ internal static class SpawnPatches
             {
                 var spot = position + new Vector3(dx, 0f, dz);
                 // only spawn on the navmesh: sample the real surface within 2 m
-                if (NavMesh.SamplePosition(spot, out var nav, 2.0f, NavMesh.AllAreas))
+                if (NavMesh.SamplePosition(spot, out var hit, 2.0f, NavMesh.AllAreas))
                 {
-                    spot = nav.position;
+                    spot = hit.position;
                     __instance.SpawnEnemy(enemy, spot, enemySpawnRotation);
                 }
             }

@@ -60,8 +60,8 @@ internal static class SporeCloud
     /// </summary>
     public static void Setup(GameObject sporecap, Transform holder)
     {
-        var leaf = sporecap.GetComponent<EnemyLocalSpawnOnDeath>();
-        var source = leaf != null ? leaf.prefabToInstantiateOnDeath : null;
+        var spawnOnDeath = sporecap.GetComponent<EnemyLocalSpawnOnDeath>();
+        var source = spawnOnDeath != null ? spawnOnDeath.prefabToInstantiateOnDeath : null;
         if (source == null)
         {
             ModLog.Warn("Sporecap: its Stinkbug clone spawns nothing on death; it has no spore cloud.");
@@ -109,51 +109,51 @@ internal static class SporeCloud
         // Hand the effects a particle material from the Stinkbug's cloud.
         foreach (var psr in source.GetComponentsInChildren<ParticleSystemRenderer>(true))
         {
-            var ringMat = psr.sharedMaterial;
-            if (ringMat != null && ringMat.shader != null && ringMat.shader.name.Contains("Particles"))
+            var particleMat = psr.sharedMaterial;
+            if (particleMat != null && particleMat.shader != null && particleMat.shader.name.Contains("Particles"))
             {
-                Fx.UseParticleMaterial(ringMat);
+                Fx.UseParticleMaterial(particleMat);
                 break;
             }
         }
         foreach (var r in cloud.GetComponentsInChildren<Renderer>(true))
         {
-            var mats2 = r.sharedMaterials;
-            for (int i = 0; i < mats2.Length; i++)
+            var materials = r.sharedMaterials;
+            for (int i = 0; i < materials.Length; i++)
             {
-                var m = mats2[i];
+                var m = materials[i];
                 if (m == null) continue;
                 // A copy, so the Stinkbug's own shared material stays untouched.
-                var nm = new Material(m);
-                nm.name = m.name + " (spores)";
+                var copy = new Material(m);
+                copy.name = m.name + " (spores)";
                 // This includes DontUnloadUnusedAsset, so the copy is not unloaded as unused.
-                nm.hideFlags = HideFlags.HideAndDontSave;
+                copy.hideFlags = HideFlags.HideAndDontSave;
                 // Tint every colour property, keeping its brightness.
-                var sh = nm.shader;
+                var sh = copy.shader;
                 var sb = new System.Text.StringBuilder();
                 // A missing shader gives zero properties.
                 for (int p = sh != null ? sh.GetPropertyCount() : 0, pi = 0; pi < p; pi++)
                 {
                     if (sh.GetPropertyType(pi) != UnityEngine.Rendering.ShaderPropertyType.Color) continue;
                     var pn = sh.GetPropertyName(pi);
-                    var orig = nm.GetColor(pn);
+                    var orig = copy.GetColor(pn);
                     // Brightness is the largest channel. For example (0.2, 0.5, 0.1) gives l =
                     // 0.5, which becomes (0.37, 0.15, 0.475).
                     float l = Mathf.Max(orig.r, Mathf.Max(orig.g, orig.b));
-                    nm.SetColor(pn, new Color(Spore.r * l, Spore.g * l, Spore.b * l, orig.a));
+                    copy.SetColor(pn, new Color(Spore.r * l, Spore.g * l, Spore.b * l, orig.a));
                     sb.Append(pn).Append(' ');
                 }
                 ModLog.Info($"Sporecap: cloud material '{m.name}' ({sh?.name}) colours tinted: {sb}");
-                mats2[i] = nm;
+                materials[i] = copy;
                 mats++;
             }
             // sharedMaterials returns a copy of the array, so it must be assigned back.
-            r.sharedMaterials = mats2;
+            r.sharedMaterials = materials;
         }
-        var szone = cloud.GetComponentInChildren<StinkbugDamageZone>(true);
+        var zone = cloud.GetComponentInChildren<StinkbugDamageZone>(true);
         // The ring sizes and lifetime come from here.
-        if (szone != null) { _radius = szone.maxRadius; _life = szone.lifetime; }
-        leaf.prefabToInstantiateOnDeath = cloud;
+        if (zone != null) { _radius = zone.maxRadius; _life = zone.lifetime; }
+        spawnOnDeath.prefabToInstantiateOnDeath = cloud;
         ModLog.Info($"Sporecap: spore cloud ready ({particles} particle systems and {mats} materials recoloured; radius {_radius:0.0} m, {_life:0.0} s).");
     }
 
@@ -238,14 +238,14 @@ internal static class SporeCloud
             // Marks are dropped for zones that are no longer seen.
             Marked.RemoveWhere(NotSeenNow);
             SeenLast.Clear();
-            var back = false;
+            var unconfirmed = false;
             foreach (var p in SeenNow)
             {
                 SeenLast.Add(p);
                 // An unmarked zone keeps probing fast, so the next probe can confirm it.
-                back |= !Marked.Contains(p);
+                unconfirmed |= !Marked.Contains(p);
             }
-            if (!back && now >= _expectUntil) _nextLook = now + IdleLook;
+            if (!unconfirmed && now >= _expectUntil) _nextLook = now + IdleLook;
         }
         catch (System.Exception e) { ModLog.ErrorThrottled("spore-look", e, Time.realtimeSinceStartup); }
     }

@@ -94,26 +94,26 @@ internal static class SporecapBurst
         {
             var lists = NetworkManager.Singleton?.NetworkConfig?.Prefabs?.NetworkPrefabsLists;
             if (lists == null) return;
-            var il = lists.GetEnumerator();
-            while (il.MoveNext())
+            var listIt = lists.GetEnumerator();
+            while (listIt.MoveNext())
             {
-                if (il.Current?.List == null) continue;
-                var il2 = il.Current.List.GetEnumerator();
-                while (il2.MoveNext())
+                if (listIt.Current?.List == null) continue;
+                var prefabIt = listIt.Current.List.GetEnumerator();
+                while (prefabIt.MoveNext())
                 {
-                    var p = il2.Current;
+                    var p = prefabIt.Current;
                     var e = p?.Prefab != null ? p.Prefab.GetComponent<Enemy>() : null;
                     if (e == null || (int)e.enemyType != ExplodingTickType) continue;
-                    var ex = p!.Prefab.GetComponentInChildren<EnemyExplodeOnDeath>(true);
-                    if (ex == null || ex.explosionPrefab == null) continue;
-                    _blast = ex.explosionPrefab;
+                    var explode = p!.Prefab.GetComponentInChildren<EnemyExplodeOnDeath>(true);
+                    if (explode == null || explode.explosionPrefab == null) continue;
+                    _blast = explode.explosionPrefab;
                     // Each read value replaces the default only if it passes its threshold. The
                     // wind-up is also clamped: 2.0 s becomes 1.5 s, 0.3 s becomes 0.5 s, and 0.15
                     // s keeps the 0.8 s default.
-                    if (ex.explosionRadius > 0.1f) _radius = ex.explosionRadius;
-                    if (ex.explosionDamageOnPlayers > 0f) _damage = ex.explosionDamageOnPlayers;
-                    if (ex.anticipationDurationBeforeExplosion > 0.2f)
-                        _windup = Mathf.Clamp(ex.anticipationDurationBeforeExplosion, 0.5f, 1.5f);
+                    if (explode.explosionRadius > 0.1f) _radius = explode.explosionRadius;
+                    if (explode.explosionDamageOnPlayers > 0f) _damage = explode.explosionDamageOnPlayers;
+                    if (explode.anticipationDurationBeforeExplosion > 0.2f)
+                        _windup = Mathf.Clamp(explode.anticipationDurationBeforeExplosion, 0.5f, 1.5f);
                     ModLog.Info($"Sporecap burst: the exploding tick's blast '{_blast.name}', radius {_radius:0.0} m, {_damage:0} damage on players, wind-up {_windup:0.00} s.");
                     return;
                 }
@@ -158,9 +158,9 @@ internal static class SporecapBurst
                 if (!host || dead || c.Done || !ModConfig.BurstEnabled.Value || _blast == null) continue;
                 // While the game is paused, no wind-up starts.
                 if (Time.timeScale <= 0f) continue;
-                float from = NearestPlayer(c.Nav.transform.position);
+                float nearest = NearestPlayer(c.Nav.transform.position);
                 // With no players, NearestPlayer returns float.MaxValue, so nothing triggers.
-                if (from > ModConfig.BurstTriggerRange.Value) continue;
+                if (nearest > ModConfig.BurstTriggerRange.Value) continue;
                 LeapNet.Broadcast(Prefix + ";" + kv.Key.ToString(CultureInfo.InvariantCulture));
                 BeginWindUp(c);
                 // Hold still so the visible burst happens where the warning ring is.

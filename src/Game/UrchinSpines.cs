@@ -161,9 +161,9 @@ namespace SpellBrigadeMonsters.Game
         /// A projectile prefab (clone of the given one) with its renderers off and the
         /// spine mesh in their place. The hit sphere stays the prefab's.
         /// </summary>
-        private static GameObject MakeSpine(GameObject blob, Transform holder, string name, string visualName, float scale)
+        private static GameObject MakeSpine(GameObject source, Transform holder, string name, string visualName, float scale)
         {
-            var spine = UnityEngine.Object.Instantiate(blob, holder);
+            var spine = UnityEngine.Object.Instantiate(source, holder);
             spine.name = name;
             Material original = null;
             foreach (var r in spine.GetComponentsInChildren<Renderer>(true))
@@ -218,7 +218,7 @@ namespace SpellBrigadeMonsters.Game
         {
             var all = Enemy.AllEnemies;
             if (all == null) return null;
-            (HealthContainer, DarkEffectHandler)? healthOnly = null;
+            (HealthContainer, DarkEffectHandler)? withOwnHandler = null;
             int seen = 0;
             foreach (var e in all)
             {
@@ -232,13 +232,13 @@ namespace SpellBrigadeMonsters.Game
                 // carrying a handler itself is kept as the answer.
                 if (s != null && s.darkEffectHandler != null)
                     return (hc, s.darkEffectHandler);
-                if (healthOnly == null)
+                if (withOwnHandler == null)
                 {
                     var d = e.GetComponent<DarkEffectHandler>() ?? e.GetComponentInChildren<DarkEffectHandler>();
-                    if (d != null) healthOnly = (hc, d);
+                    if (d != null) withOwnHandler = (hc, d);
                 }
             }
-            return healthOnly;
+            return withOwnHandler;
         }
 
         /// <summary>Spikes respawned after the game removed them with their dead urchin.</summary>
